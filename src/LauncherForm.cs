@@ -109,13 +109,14 @@ namespace ElsaRex
             else
                 rows.AddRange(apps.Where(a => a.Uses > 0).OrderByDescending(a => a.Uses).Take(6).Cast<object>());
 
+            // Each row is 40 pixels. For example, 3 rows give 64 + 3×40 + 24 = 208 pixels of
+            // client height. The size is set before the list is filled, so selecting row 0 never
+            // scrolls a list that has no height yet.
+            ClientSize = new Size(ClientSize.Width, 64 + (rows.Count > 0 ? rows.Count * 40 + 24 : 0));
             list.BeginUpdate(); list.Items.Clear();
             foreach (var r in rows) list.Items.Add(r);
             if (rows.Count > 0) list.SelectedIndex = 0;
             list.EndUpdate();
-            // Each row is 40 pixels. For example, 3 rows give 64 + 3×40 + 24 = 208 pixels of
-            // client height.
-            ClientSize = new Size(ClientSize.Width, 64 + (rows.Count > 0 ? rows.Count * 40 + 24 : 0));
         }
 
         void DrawRow(object sender, DrawItemEventArgs e) {

@@ -16,7 +16,10 @@ namespace ElsaRex
         /// </summary>
         public static List<Entry> Apps() {
             var list = new List<Entry>();
-            Type shellType = Type.GetTypeFromProgID("Shell.Application");
+            Type shellType;
+            // Where COM activation is not supported (Mono), a class of the same name stands in.
+            try { shellType = Type.GetTypeFromProgID("Shell.Application"); }
+            catch (NotImplementedException) { shellType = Type.GetType("Shell.Application, Shell.Application", true); }
             object shell = Activator.CreateInstance(shellType);
             try {
                 object folder = shellType.InvokeMember("NameSpace", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { "shell:AppsFolder" });
@@ -34,10 +37,10 @@ namespace ElsaRex
                         path.EndsWith(".chm", StringComparison.OrdinalIgnoreCase) ||
                         path.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) continue;
                     list.Add(new Entry { Name = name, Path = path });
-                    Marshal.ReleaseComObject(item);
+                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                 }
             } finally {
-                Marshal.ReleaseComObject(shell);
+                if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
             }
             return list;
         }
