@@ -91,7 +91,7 @@ namespace ElsaRex
                     start.Click += (s, e) => { SetStartup(!start.Checked); start.Checked = IsStartup(); };
                     menu.Items.Add(start);
                     menu.Items.Add("♥ ネコツールズを応援する", null, (s, e) => {
-                        try { Process.Start("https://support.example/launcher/#support"); } catch (Exception) { } });
+                        try { Shell.Open("https://support.example/launcher/#support"); } catch (Exception) { } });
                     menu.Items.Add(new ToolStripSeparator());
                     menu.Items.Add("終わる", null, (s, e) => { tray.Visible = false; Application.Exit(); });
                     tray.ContextMenuStrip = menu;

@@ -155,7 +155,7 @@ namespace ElsaRex
                 // The formatted answer has its commas removed so the pasted text is a plain
                 // number.
                 if (row is Calc) { Clipboard.SetText(Logic.Format(((Calc)row).V).Replace(",", "")); }
-                else if (row is Web) { Process.Start("https://www.google.com/search?q=" + Uri.EscapeDataString(((Web)row).Q)); }
+                else if (row is Web) { Shell.Open("https://www.google.com/search?q=" + Uri.EscapeDataString(((Web)row).Q)); }
                 else {
                     var a = (Entry)row;
                     // Ctrl opens the file location only when Path is a real file. Otherwise, for

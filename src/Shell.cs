@@ -51,6 +51,13 @@ namespace ElsaRex
         /// </summary>
         public static void Run(Entry e) { Process.Start("explorer.exe", "shell:AppsFolder\\" + e.Path); }
 
+        /// <summary>URL をいつものブラウザで開く</summary>
+        public static void Open(string url) {
+            // Mono 6.6 to 6.12 find xdg-open for a URL but never start it, so it is started here.
+            try { Process.Start(url); }
+            catch (System.ComponentModel.Win32Exception) when (Type.GetType("Mono.Runtime") != null) { Process.Start("xdg-open", "\"" + url + "\""); }
+        }
+
         /// <summary>アイコン。shell:AppsFolder のアイテムから画像を作る。取れなければ null</summary>
         public static Image Icon(string path, int px) {
             try {
