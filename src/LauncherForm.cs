@@ -136,9 +136,10 @@ namespace ElsaRex
                 // A null icon is cached too, so a failed lookup is not repeated on every repaint.
                 if (!icons.TryGetValue(a.Path, out icon)) { icon = Shell.Icon(a.Path, 32); icons[a.Path] = icon; } }
             if (icon != null) g.DrawImage(icon, b.X + 6, b.Y + 6, 28, 28);
-            TextRenderer.DrawText(g, main, new Font("Yu Gothic UI", 11F, row is Calc ? FontStyle.Bold : FontStyle.Regular),
-                new Point(b.X + 42, b.Y + 2), Ink);
-            TextRenderer.DrawText(g, sub, new Font("Yu Gothic UI", 8F), new Rectangle(b.X + 42, b.Y + 22, b.Width - 50, 16), Color.Gray, TextFormatFlags.EndEllipsis);
+            using (var f = new Font("Yu Gothic UI", 11F, row is Calc ? FontStyle.Bold : FontStyle.Regular))
+                TextRenderer.DrawText(g, main, f, new Point(b.X + 42, b.Y + 2), Ink);
+            using (var f = new Font("Yu Gothic UI", 8F))
+                TextRenderer.DrawText(g, sub, f, new Rectangle(b.X + 42, b.Y + 22, b.Width - 50, 16), Color.Gray, TextFormatFlags.EndEllipsis);
         }
 
         void OnKey(object s, KeyEventArgs e) {

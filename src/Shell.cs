@@ -28,6 +28,7 @@ namespace ElsaRex
                     Type t = item.GetType();
                     string name = (string)t.InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, item, null);
                     string path = (string)t.InvokeMember("Path", System.Reflection.BindingFlags.GetProperty, null, item, null);
+                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                     // Items with no name or no path cannot be shown or launched, so they are
                     // skipped.
                     if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(path)) continue;
@@ -37,8 +38,9 @@ namespace ElsaRex
                         path.EndsWith(".chm", StringComparison.OrdinalIgnoreCase) ||
                         path.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)) continue;
                     list.Add(new Entry { Name = name, Path = path });
-                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                 }
+                if (Marshal.IsComObject(items)) Marshal.ReleaseComObject(items);
+                if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
             } finally {
                 if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
             }
