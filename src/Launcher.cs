@@ -57,11 +57,11 @@ namespace ElsaRex
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);
 
-                    // Reading Handle forces the window handle to exist now. Refresh and Toggle
+                    // Reading Handle forces the window handle to exist now. RefreshApps and Toggle
                     // call BeginInvoke and Show on it from background work before the form is ever
                     // shown.
                     var f = new LauncherForm(); _ = f.Handle;
-                    f.Refresh();
+                    f.RefreshApps();
 
                     var tray = new NotifyIcon { Visible = true };
                     try { tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }

@@ -49,7 +49,7 @@ namespace ElsaRex
             box.Font = new Font("Yu Gothic UI", 18F);
             box.BackColor = Paper; box.ForeColor = Ink;
             // Every keystroke rebuilds the rows and resizes the window.
-            box.TextChanged += (s, e) => Update();
+            box.TextChanged += (s, e) => UpdateRows();
 
             list.Dock = DockStyle.Fill; list.BorderStyle = BorderStyle.None; list.BackColor = Paper;
             list.DrawMode = DrawMode.OwnerDrawFixed; list.ItemHeight = 40; list.IntegralHeight = false;
@@ -69,7 +69,7 @@ namespace ElsaRex
         }
 
         /// <summary>アプリ一覧を裏で読む。5分以内に読んだなら読み直さない</summary>
-        public void Refresh() {
+        public void RefreshApps() {
             // This returns while a load is running or when the last successful load was under 5
             // minutes ago. After a failed load, loaded stays unchanged, so the next call retries.
             if (loading || (DateTime.Now - loaded).TotalMinutes < 5) return;
@@ -87,7 +87,7 @@ namespace ElsaRex
                         foreach (var a in apps) { int n; a.Uses = uses.TryGetValue(a.Path, out n) ? n : 0; }
                         loaded = DateTime.Now;
                     }
-                    loading = false; Update();
+                    loading = false; UpdateRows();
                     GC.Collect();
                     // Memory is trimmed here only when hidden. A visible window will be trimmed
                     // when it is next hidden.
@@ -97,7 +97,7 @@ namespace ElsaRex
             t.SetApartmentState(ApartmentState.STA); t.IsBackground = true; t.Start();
         }
 
-        void Update() {
+        void UpdateRows() {
             string q = box.Text.Trim();
             rows.Clear();
             double? calc = Logic.Calc(q);
@@ -172,10 +172,10 @@ namespace ElsaRex
 
         public void Toggle() {
             if (Visible) { HideNow(); return; }
-            Refresh();
+            RefreshApps();
             // 前回の続けた式が残っていると、次の「Enter を打つだけ」が答えのコピーに化ける
             box.Text = "";
-            Update();
+            UpdateRows();
             var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
             // The window is centred horizontally on the monitor under the cursor, a quarter of the
             // way down its working area.

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ElsaRex.Tests
 {
-    // The jobs that touch the environment, the registry and the window: run one at a time (the window ones under xvfb-run).
+    // The tests that touch the environment, the registry and the window: run one at a time (the window ones under xvfb-run).
     public class ProgramTests : IDisposable {
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elsarex-" + Guid.NewGuid().ToString("N"))).FullName;
         static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -79,7 +79,7 @@ namespace ElsaRex.Tests
         // As Program starts it: the handle first, then the app list read in the background.
         static LauncherForm Loaded() {
             var f = new LauncherForm(); _ = f.Handle;
-            f.Refresh();
+            f.RefreshApps();
             var loading = typeof(LauncherForm).GetField("loading", BindingFlags.NonPublic | BindingFlags.Instance);
             for (int i = 0; i < 300 && (bool)loading.GetValue(f); i++) { Application.DoEvents(); Thread.Sleep(20); }
             return f;
