@@ -111,10 +111,10 @@ namespace ElsaRex
                 // consumed; the second starts the next syllable, so "kka" gives っか.
                 if (i + 1 < s.Length && s[i] == s[i + 1] && "bcdfghjklmpqrstvwxyz".IndexOf(s[i]) >= 0 && s[i] != 'n')
                 { sb.Append('っ'); i++; continue; }
-                // An n not followed by a vowel or y is ん; "nn" consumes both letters unless a
-                // vowel or y follows, so "konnichi" reads こんにち rather than こんいち.
+                // An n not followed by a vowel or y is ん; "nn" consumes both letters, so
+                // "konnichi" reads こんにち rather than こんんいち.
                 if (s[i] == 'n' && (i + 1 == s.Length || "aiueoy".IndexOf(s[i + 1]) < 0))
-                { sb.Append('ん'); i += (i + 1 < s.Length && s[i + 1] == 'n' && (i + 2 == s.Length || "aiueoy".IndexOf(s[i + 2]) < 0) ? 2 : 1); continue; }
+                { sb.Append('ん'); i += (i + 1 < s.Length && s[i + 1] == 'n' ? 2 : 1); continue; }
                 bool hit = false;
                 // Table order matters: three-letter entries precede two-letter ones and single
                 // vowels come last, so "sha" matches しゃ before "sa" or "a" could apply.

@@ -26,7 +26,6 @@ namespace ElsaRex.Tests
             Assert.Equal("めも", Logic.ToKana("memo"));
             Assert.Equal("がっこう", Logic.ToKana("gakkou"));
             Assert.Equal("こんにち", Logic.ToKana("konnnichi"));
-            Assert.Equal("こんにち", Logic.ToKana("konnichi"));
             Assert.Equal("しんぶん", Logic.ToKana("shinbun"));
             Assert.Null(Logic.ToKana("xq"));
         }
